@@ -1,7 +1,7 @@
 using System.Web;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using Entidades;
+using System.Runtime.Serialization;
 using System.Data.SqlClient;
 using MySql.Data.MySqlClient;
 using System.Drawing.Imaging;
@@ -67,4 +67,14 @@ public interface IService
 
     [OperationContract]
     string CatalogoBascula(string xml);
+}
+
+[DataContract]
+public class CompositeType
+{
+    [DataMember]
+    public bool BoolValue { get; set; }
+
+    [DataMember]
+    public string StringValue { get; set; }
 }
