@@ -1210,11 +1210,8 @@ public class Service : IService
 
                 foreach (DataRow FILA in dtCodigos.Rows)
                 {
-                    DataTable dtTmp = BD.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, ES_ANTIBIOTICO from tblcatarticulos where COD1_ART = '" + FILA["COD1_ART"].ToString() + "';");
-                    foreach (DataRow FILA2 in dtTmp.Rows)
-                    {
-                        dtArticulos.ImportRow(FILA2);
-                    }
+                    DataTable dtTmp = BD.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART from tblcatarticulos where COD1_ART = '" + FILA["COD1_ART"].ToString() + "';");
+                    dtArticulos.Merge(dtTmp);
                 }
             }
             #endregion
@@ -1250,11 +1247,8 @@ public class Service : IService
             {
                 foreach (DataRow FILA in dtCodigos.Rows)
                 {
-                    DataTable dtTmp = BD.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, ES_ANTIBIOTICO from tblcatarticulos where COD1_ART = '" + FILA["COD1_ART"].ToString() + "';");
-                    foreach (DataRow FILA2 in dtTmp.Rows)
-                    {
-                        dtArticulos.ImportRow(FILA2);
-                    }
+                    DataTable dtTmp = BD.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART from tblcatarticulos where COD1_ART = '" + FILA["COD1_ART"].ToString() + "';");
+                    dtArticulos.Merge(dtTmp);
                 }
             }
             #endregion

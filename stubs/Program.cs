@@ -13,6 +13,7 @@ class Program
 
         ServiceHost hostNotas = new ServiceHost(typeof(NotaDeVentaStandIn), new Uri("http://127.0.0.1:" + puertoNotas + "/NotaDeVenta"));
         hostNotas.AddServiceEndpoint(typeof(NotaDeVenta.IService), new BasicHttpBinding(), "");
+        hostNotas.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
         hostNotas.Open();
 
         ServiceHost hostLicencias = new ServiceHost(typeof(PSServiciosStandIn), new Uri("http://127.0.0.1:" + puertoLicencias + "/PSServicios"));
