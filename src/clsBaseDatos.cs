@@ -45,7 +45,7 @@ public class clsBaseDatos
     public string stringValor(string sql)
     {
         DataTable dt = datatableBD(sql);
-        if (dt.Rows.Count == 0 || dt.Columns.Count == 0)
+        if (dt.Rows.Count == 0)
         {
             return "";
         }
