@@ -225,6 +225,7 @@ public class Service : IService
                         {
                             img = System.Drawing.Image.FromFile(FILA["ARCHIVO"].ToString());
                             arrBinary = ConverterDemo(img);
+                            img.Dispose();
                             if (Convert.ToBase64String(arrBinary) != "System.Byte[]")
                             {
                                 elementCodigo.SetAttribute("Imagen", Convert.ToBase64String(arrBinary));
@@ -541,6 +542,7 @@ public class Service : IService
         string txtPrecioNormal = "";
         string txtVendedor = "";
         string txtCajaFolio = "";
+        string txtFolioVenta = "";
         string txtAlmacen = "";
         string txtFecha = "";
         string txtPrecioArt = "";
@@ -589,7 +591,7 @@ public class Service : IService
             if (txtMensaje.Length == 0)
             {
 
-                while (xmlValida.Read())
+                while (txtMensaje.Length == 0 && xmlValida.Read())
                 {
                     if (xmlValida.Name == "Articulo" && xmlValida.NodeType == XmlNodeType.Element)
                     {
@@ -599,12 +601,17 @@ public class Service : IService
                         txtVendedor = Texto(xmlValida.GetAttribute("VEN_CAJ"));
                         txtAlmacen = Texto(xmlValida.GetAttribute("COD_ALM"));
                         txtCajaFolio = Texto(xmlValida.GetAttribute("CAJA_FOLIO"));
+                        txtFolioVenta = xmlValida.GetAttribute("CAJA_FOLIO");
                         txtUnidad = Texto(xmlValida.GetAttribute("UND_ART"));
                         txtPrecio = Numero(xmlValida.GetAttribute("PREC_ART"));
                         txtPrecioNormal = xmlValida.GetAttribute("PRECIO_NORMAL");
 
                         txtFecha = DateTime.Now.ToString("yyyyMMdd");
                         txtPrecioArt = Numero(xmlValida.GetAttribute("PRECIO_ART"));
+                        txtDescripcion = "";
+                        txtImpuesto1 = "";
+                        txtImpuesto2 = "";
+                        txtISAN = "";
                         #region "Buscando cod art"
                         dt = BD.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART ='" + txtCodigoArt + "';");
                         if (dt.Rows.Count == 0)
@@ -703,6 +710,11 @@ public class Service : IService
                     }
                 }
             }
+            if (!bolRespuesta && txtFecha.Length > 0)
+            {
+                //Sin la venta completa no quedan sus renglones
+                BD.ejecuta("DELETE FROM tblVentaEnEspera WHERE CAJA_FOLIO = @p0 AND FECHA_VEN = @p1 AND IMPORTE_VEN = 0", txtFolioVenta, txtFecha);
+            }
             xDocument.LoadXml("<DATOS></DATOS>");
             XmlElement elementCodigoMsn = xDocument.CreateElement("Respuesta");
             elementCodigoMsn.SetAttribute("Codigo", bolRespuesta ? "0" : "1");
@@ -778,6 +790,7 @@ public class Service : IService
         }
         finally
         {
+            ws.Abort();
             if (bolOk)
             {
                 txtMensaje = PagoNotaDeVenta(xml, txtMensaje);
@@ -846,6 +859,7 @@ public class Service : IService
         }
         finally
         {
+            ws.Abort();
             xmlTmp.LoadXml("<DATOS></DATOS>");
             XmlElement elementCodigoMsn = xmlTmp.CreateElement("Respuesta");
             elementCodigoMsn.SetAttribute("Codigo", bolOk ? "0" : "1");
@@ -901,6 +915,7 @@ public class Service : IService
         }
         finally
         {
+            ws.Abort();
             xmlTmp.LoadXml("<DATOS></DATOS>");
             XmlElement elementCodigoMsn = xmlTmp.CreateElement("Respuesta");
             elementCodigoMsn.SetAttribute("Codigo", bolOk ? "0" : "1");
@@ -973,7 +988,7 @@ public class Service : IService
             {
                 XmlElement elementCodigo = xDocument.CreateElement("Usuario");
                 elementCodigo.SetAttribute("COD_USU", FILA["COD_USU"].ToString());
-                elementCodigo.SetAttribute("PASS1_USU", Base64Decode(FILA["PASS1_USU"].ToString()));
+                elementCodigo.SetAttribute("PASS1_USU", "");
                 elementCodigo.SetAttribute("NOM_USU", FILA["NOM_USU"].ToString());
                 elementCodigo.SetAttribute("ESTATUS", FILA["ESTATUS"].ToString());
                 elementCodigo.SetAttribute("TIP_USU", FILA["TIP_USU"].ToString());
@@ -1068,6 +1083,7 @@ public class Service : IService
             xmlTmp.DocumentElement.AppendChild(elementCodigo);
 
             string txtValida = ws.ValidaApp(xmlTmp.InnerXml);
+            ws.Abort();
             if (txtValida.Length > 0)
             {
                 System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
@@ -1150,7 +1166,7 @@ public class Service : IService
             {
                 dtCodigos = BD.datatableBD("SELECT DISTINCT(COD1_ART) FROM tblGpoArticulos WHERE COD_AGR IN (" + txtAgrupacion.Substring(0, (txtAgrupacion.Length - 1)) + ")  order by COD1_ART;");
             }
-            else
+            //Artículos por fecha, con o sin agrupaciones: abajo quedan solo los de las agrupaciones
             {
                 if (!bolTpaquete)
                 {
@@ -1160,7 +1176,7 @@ public class Service : IService
                     }
                     else
                     {
-                        txtSQL = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND FEC_ING >= '" + txtFecha + "' OR FEC_UCP >= '" + txtFecha + "' OR FEC_CAMBIO >= '" + txtFecha + "'";
+                        txtSQL = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + txtFecha + "' OR FEC_UCP >= '" + txtFecha + "' OR FEC_CAMBIO >= '" + txtFecha + "')";
                     }
                 }
                 else
@@ -1171,7 +1187,7 @@ public class Service : IService
                     }
                     else
                     {
-                        txtSQL = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND FEC_ING >= '" + txtFecha + "' OR FEC_UCP >= '" + txtFecha + "' OR FEC_CAMBIO >= '" + txtFecha + "' OR ART_PAQ <> 0 ";
+                        txtSQL = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + txtFecha + "' OR FEC_UCP >= '" + txtFecha + "' OR FEC_CAMBIO >= '" + txtFecha + "' OR ART_PAQ <> 0) ";
                     }
                 }
             }
@@ -1454,26 +1470,26 @@ public class Service : IService
                                 elementCodigoAux11.SetAttribute("unidad_int", FILAEXTRA11["UND_INT"].ToString());
                             }
 
-                            DataTable dtLisNomb = BD.datatableBD("SELECT COD_PAQ, COD_ART, COD_INT, COS_ADI, UND_INT FROM tblIntercambiables WHERE COD_PAQ = '" + FILAEXTRA10["COD_PAQ"].ToString() + "' AND COD_ART  = '" + FILAEXTRA10["COD_ART"].ToString() + "'");
+                            DataTable dtLisNomb = BD.datatableBD("SELECT COD_LISTA, COD_ART, CANT_ING, UND_ING FROM tblListasSeleccionables WHERE COD_LISTA = '" + FILAEXTRA10["LISTA"].ToString() + "'");
                             foreach (DataRow FILAEXTRA12 in dtLisNomb.Rows)
                             {
                                 XmlElement elementCodigoAux12 = xmlTmp.CreateElement("listas_seleccionables");
                                 elementCodigoAux10.AppendChild(elementCodigoAux12);
 
-                                elementCodigoAux12.SetAttribute("codigo_lista", FILAEXTRA8["COD_LISTA"].ToString());
-                                elementCodigoAux12.SetAttribute("codigo_arti", FILAEXTRA8["COD_ART"].ToString());
-                                elementCodigoAux12.SetAttribute("cantidad_ing", FILAEXTRA8["CANT_ING"].ToString());
-                                elementCodigoAux12.SetAttribute("unidad_ing", FILAEXTRA8["UND_ING"].ToString());
+                                elementCodigoAux12.SetAttribute("codigo_lista", FILAEXTRA12["COD_LISTA"].ToString());
+                                elementCodigoAux12.SetAttribute("codigo_arti", FILAEXTRA12["COD_ART"].ToString());
+                                elementCodigoAux12.SetAttribute("cantidad_ing", FILAEXTRA12["CANT_ING"].ToString());
+                                elementCodigoAux12.SetAttribute("unidad_ing", FILAEXTRA12["UND_ING"].ToString());
                             }
 
-                            DataTable dtLisSelecNomb = BD.datatableBD("SELECT COD_PAQ, COD_ART, COD_INT, COS_ADI, UND_INT FROM tblIntercambiables WHERE COD_PAQ = '" + FILAEXTRA10["COD_PAQ"].ToString() + "' AND COD_ART  = '" + FILAEXTRA10["COD_ART"].ToString() + "'");
+                            DataTable dtLisSelecNomb = BD.datatableBD("SELECT COD_LISTA, NOM_LISTA FROM tblListasSeleccNombre WHERE COD_LISTA = '" + FILAEXTRA10["LISTA"].ToString() + "'");
                             foreach (DataRow FILAEXTRA13 in dtLisSelecNomb.Rows)
                             {
                                 XmlElement elementCodigoAux13 = xmlTmp.CreateElement("listas_seleccnombre");
                                 elementCodigoAux10.AppendChild(elementCodigoAux13);
 
-                                elementCodigoAux13.SetAttribute("codigo_lista", FILAEXTRA8["COD_LISTA"].ToString());
-                                elementCodigoAux13.SetAttribute("nombre_lista", FILAEXTRA8["NOM_LISTA"].ToString());
+                                elementCodigoAux13.SetAttribute("codigo_lista", FILAEXTRA13["COD_LISTA"].ToString());
+                                elementCodigoAux13.SetAttribute("nombre_lista", FILAEXTRA13["NOM_LISTA"].ToString());
                             }
 
 
@@ -1943,7 +1959,7 @@ public class Service : IService
 
     private byte[] Decrypt(byte[] data)
     {
-        return Decrypt(data, "<ENCRYPTION_PASSPHRASE>");
+        return Decrypt(data, System.Configuration.ConfigurationSettings.AppSettings["claveCifrado"]);
     }
 
     private byte[] Decrypt(byte[] data, string keyRSA)
@@ -2013,7 +2029,7 @@ public class Service : IService
     private byte[] Encrypt(string data)
     {
         byte[] encData = Encrypt(System.Text.Encoding.UTF8.GetBytes(data),
-                "<ENCRYPTION_PASSPHRASE>");
+                System.Configuration.ConfigurationSettings.AppSettings["claveCifrado"]);
         return encData;
     }
 

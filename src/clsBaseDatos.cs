@@ -52,7 +52,7 @@ public class clsBaseDatos
         return dt.Rows[0][0].ToString();
     }
 
-    public bool ejecuta(string sql)
+    public bool ejecuta(string sql, params object[] valores)
     {
         try
         {
@@ -61,6 +61,13 @@ public class clsBaseDatos
                 cxn.Open();
                 DbCommand cmd = cxn.CreateCommand();
                 cmd.CommandText = sql;
+                for (int i = 0; i < valores.Length; i++)
+                {
+                    DbParameter par = cmd.CreateParameter();
+                    par.ParameterName = "@p" + i;
+                    par.Value = valores[i];
+                    cmd.Parameters.Add(par);
+                }
                 cmd.ExecuteNonQuery();
             }
             return true;

@@ -162,6 +162,10 @@ public class ServiceTests
 
         string malo = "<DATOS>" + Renglon("ESP-2", "E1", "dos", "11.60") + "</DATOS>";
         Assert.Equal("1", Nodo(ws.GuardaNotaVentaEnEspera(malo), "//Respuesta").GetAttribute("Codigo"));
+
+        string parcial = "<DATOS>" + Renglon("ESP-3", "NOEXISTE", "1", "5") + Renglon("ESP-3", "E1", "1", "11.60") + "</DATOS>";
+        Assert.Equal("1", Nodo(ws.GuardaNotaVentaEnEspera(parcial), "//Respuesta").GetAttribute("Codigo"));
+        Assert.Equal(0L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM tblVentaEnEspera WHERE CAJA_FOLIO = 'ESP-3'")));
     }
 
     [Fact]
@@ -194,7 +198,7 @@ public class ServiceTests
         Sql("INSERT INTO tblUsuarios (COD_USU, PASS1_USU, NOM_USU, ESTATUS, TIP_USU) VALUES ('vero', @p0, 'Vero', 0, 2), ('raul', @p0, 'Raul', 0, 2)", Clave("v123"));
         Sql("INSERT INTO tblVendedores (COD_USU, COD_TIP, COD_STS) VALUES ('vero', 3, 1), ('raul', 4, 1)");
         string lista = ws.ListaVendedores(3);
-        Assert.Equal("v123", Nodo(lista, "//Usuario[@COD_USU='vero']").GetAttribute("PASS1_USU"));
+        Assert.Equal("", Nodo(lista, "//Usuario[@COD_USU='vero']").GetAttribute("PASS1_USU"));
         Assert.Null(Nodo(lista, "//Usuario[@COD_USU='raul']"));
     }
 
@@ -209,22 +213,38 @@ public class ServiceTests
     }
 
     [Fact]
-    public void CatArticulos_ByDate_AndByGrouping()
+    public void CatArticulos_ByDate_ByGrouping_AndPackages()
     {
         Articulo("G1", "PZA", 3m, 3.48m, "");
         Articulo("G2", "PZA", 4m, 4.64m, "");
+        Sql("INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, COD_TIPO, FEC_ING, FEC_CAMBIO) VALUES ('T2', 'Insumo', 2, '2000-01-01', CURDATE()), ('G3', 'Yogur', 1, '2000-01-01', NULL)");
         Sql("INSERT INTO tblCatAgrupacionArt (COD_AGR, DES_AGR, BLOQ_CAMBIO, BLOQ_PCIO, META_VTA) VALUES (5, 'Lacteos', 0, 0, 0)");
         Sql("INSERT INTO tblAgrupacionArt (COD_GPO, DES_GPO) VALUES (51, 'Leches')");
-        Sql("INSERT INTO tblGpoArticulos (COD1_ART, COD_GPO, COD_AGR) VALUES ('G1', 51, 5)");
+        Sql("INSERT INTO tblGpoArticulos (COD1_ART, COD_GPO, COD_AGR) VALUES ('G1', 51, 5), ('G3', 51, 5)");
 
         string porFecha = ws.CatArticulos("<DATOS><ARTICULO FECHA=\"" + hoy + "\" PRECIOCAT=\"1\" UNDBASE=\"1\"/></DATOS>");
         XmlElement unidad = Nodo(porFecha, "//Articulos[Generales_de_Articulo/@codigo='G2']/Unidades_Articulo");
         Assert.Equal(4.64m, Numero(unidad, "precioimp_unidad"));
+        Assert.Null(Nodo(porFecha, "//Generales_de_Articulo[@codigo='T2']"));
 
         string porGrupo = ws.CatArticulos("<DATOS><ARTICULO FECHA=\"" + hoy + "\"/><ARTAGRUPACION COD_AGR=\"5\"/></DATOS>");
         Assert.Equal("", Nodo(porGrupo, "//Mensaje").InnerText);
         Assert.Equal("Leches", Nodo(porGrupo, "//Articulos[Generales_de_Articulo/@codigo='G1']/Grupo_Agrupacion_Articulo").GetAttribute("des_grupo_art"));
         Assert.Null(Nodo(porGrupo, "//Generales_de_Articulo[@codigo='G2']"));
+        Assert.Null(Nodo(porGrupo, "//Generales_de_Articulo[@codigo='G3']"));
+
+        Articulo("PK1", "PZA", 50m, 58m, "");
+        Sql("INSERT INTO tblEncPaquetes (COD1_PAQ, DES1_PAQ) VALUES ('PK1', 'Combo')");
+        Sql("INSERT INTO tblModificadores (COD_PAQ, COD_ART, TIPO_MOD, LISTA) VALUES ('PK1', 'G1', 1, 7)");
+        Sql("INSERT INTO tblIntercambiables (COD_PAQ, COD_ART, COD_INT, COS_ADI, UND_INT) VALUES ('PK1', 'G1', 'G2', 1, 'PZA')");
+        Sql("INSERT INTO tblListasSeleccionables (COD_LISTA, COD_ART, CANT_ING, UND_ING) VALUES (7, 'G2', 1, 'PZA')");
+        Sql("INSERT INTO tblListasSeleccNombre (COD_LISTA, NOM_LISTA) VALUES (7, 'Bebidas')");
+        string paquetes = ws.CatArticulos("<DATOS><ARTICULO FECHA=\"" + hoy + "\" PAQUETE=\"1\"/></DATOS>");
+        Assert.Equal("", Nodo(paquetes, "//Mensaje").InnerText);
+        XmlElement modificador = Nodo(paquetes, "//Paquetes/Modificadores[@codigo_paq='PK1']");
+        Assert.Equal("G2", ((XmlElement)modificador.SelectSingleNode("Intercambiables")).GetAttribute("codigo_int"));
+        Assert.Equal("G2", ((XmlElement)modificador.SelectSingleNode("listas_seleccionables")).GetAttribute("codigo_arti"));
+        Assert.Equal("Bebidas", ((XmlElement)modificador.SelectSingleNode("listas_seleccnombre")).GetAttribute("nombre_lista"));
     }
 
     [Fact]
