@@ -22,8 +22,8 @@ namespace PS_ControlPrecios
                 cxn.Open();
                 DbCommand cmd = cxn.CreateCommand();
                 cmd.CommandText = "SELECT PRE_UND, PRE_IVA FROM tblUndCosPreArt WHERE COD1_ART = @articulo AND COD_UND = @unidad";
-                Parametro(cmd, "@articulo", articulo);
-                Parametro(cmd, "@unidad", unidad);
+                clsBaseDatos.Parametro(cmd, "@articulo", articulo);
+                clsBaseDatos.Parametro(cmd, "@unidad", unidad);
                 using (DbDataReader dr = cmd.ExecuteReader())
                 {
                     if (!dr.Read())
@@ -37,7 +37,7 @@ namespace PS_ControlPrecios
                 }
 
                 cmd.CommandText = "SELECT MIN(PRE_IVA) FROM tblPrecVolum WHERE COD1_ART = @articulo AND COD_UND = @unidad AND CAN_VOL <= @cantidad";
-                Parametro(cmd, "@cantidad", cantidad);
+                clsBaseDatos.Parametro(cmd, "@cantidad", cantidad);
                 object oferta = cmd.ExecuteScalar();
                 if (oferta != null && oferta != DBNull.Value)
                 {
@@ -48,14 +48,6 @@ namespace PS_ControlPrecios
                     PrecioSinImpuestos = Math.Round(PrecioConImpuestos / (1 + porImpuestos / 100), 2);
                 }
             }
-        }
-
-        private void Parametro(DbCommand cmd, string nombre, object valor)
-        {
-            DbParameter par = cmd.CreateParameter();
-            par.ParameterName = nombre;
-            par.Value = valor;
-            cmd.Parameters.Add(par);
         }
     }
 }

@@ -26,6 +26,14 @@ public class clsBaseDatos
         return new MySqlConnection(conexion);
     }
 
+    internal static void Parametro(DbCommand cmd, string nombre, object valor)
+    {
+        DbParameter par = cmd.CreateParameter();
+        par.ParameterName = nombre;
+        par.Value = valor;
+        cmd.Parameters.Add(par);
+    }
+
     public DataTable datatableBD(string sql)
     {
         DataTable dt = new DataTable();
@@ -63,10 +71,7 @@ public class clsBaseDatos
                 cmd.CommandText = sql;
                 for (int i = 0; i < valores.Length; i++)
                 {
-                    DbParameter par = cmd.CreateParameter();
-                    par.ParameterName = "@p" + i;
-                    par.Value = valores[i];
-                    cmd.Parameters.Add(par);
+                    Parametro(cmd, "@p" + i, valores[i]);
                 }
                 cmd.ExecuteNonQuery();
             }
