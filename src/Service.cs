@@ -9,11 +9,8 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
-using System.Configuration;
-using System.Linq;
 using System.ServiceModel;
 using System.Text;
-using System.Data;
 using System.IO;
 
 using MySql.Data.MySqlClient;
@@ -22,10 +19,8 @@ using NotaDeVenta;
 using PS_ControlPrecios;
 using System.Data.OleDb;
 using System.Security.Cryptography;
-using System.Configuration;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Configuration;
-using System.ServiceModel;
 using System.ServiceModel.Activation;
 
 
