@@ -27,7 +27,7 @@ using System.ServiceModel.Activation;
 public class Service : IService
 {
     #region "Acceso"
-    string imgDefaule = "";
+    string imgDefault = "";
     public string Login(string usuario, string password, string tipoVendedor)
     {
 
@@ -219,7 +219,7 @@ public class Service : IService
                         if (FILA["ARCHIVO"].ToString().Length > 0)
                         {
                             img = System.Drawing.Image.FromFile(FILA["ARCHIVO"].ToString());
-                            arrBinary = ConverterDemo(img);
+                            arrBinary = ConvierteImagen(img);
                             img.Dispose();
                             if (Convert.ToBase64String(arrBinary) != "System.Byte[]")
                             {
@@ -227,7 +227,7 @@ public class Service : IService
                             }
                             else
                             {
-                                elementCodigo.SetAttribute("Imagen", imgDefaule);
+                                elementCodigo.SetAttribute("Imagen", imgDefault);
                             }
                         }
                         else if (FILA["IMGBIT_ART"].ToString().Length > 0)
@@ -250,7 +250,7 @@ public class Service : IService
                                     }
                                     else
                                     {
-                                        elementCodigo.SetAttribute("Imagen", imgDefaule);
+                                        elementCodigo.SetAttribute("Imagen", imgDefault);
                                     }
                                 }
                             }
@@ -270,20 +270,20 @@ public class Service : IService
                                     }
                                     else
                                     {
-                                        elementCodigo.SetAttribute("Imagen", imgDefaule);
+                                        elementCodigo.SetAttribute("Imagen", imgDefault);
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            elementCodigo.SetAttribute("Imagen", imgDefaule);
+                            elementCodigo.SetAttribute("Imagen", imgDefault);
                         }
 
                     }
                     catch (Exception)
                     {
-                        elementCodigo.SetAttribute("Imagen", imgDefaule);
+                        elementCodigo.SetAttribute("Imagen", imgDefault);
                     }
 
                     myXmlDocument.DocumentElement.AppendChild(elementCodigo);
@@ -302,12 +302,12 @@ public class Service : IService
     /// <summary>
     /// Convertir imagen
     /// </summary>
-    /// <param name="x"></param>
+    /// <param name="imagen"></param>
     /// <returns></returns>
-    private byte[] ConverterDemo(System.Drawing.Image x)
+    private byte[] ConvierteImagen(System.Drawing.Image imagen)
     {
         System.Drawing.ImageConverter _imageConverter = new System.Drawing.ImageConverter();
-        byte[] xByte = (byte[])_imageConverter.ConvertTo(x, typeof(byte[]));
+        byte[] xByte = (byte[])_imageConverter.ConvertTo(imagen, typeof(byte[]));
         return xByte;
     }
     /// <summary>
@@ -643,7 +643,7 @@ public class Service : IService
                         #region "Precio"
                         foreach (DataRow FILA in dtArticulos.Rows)
                         {
-                            decimal decimpuesto2 = Convert.ToDecimal(FILA["PRE_IVA"].ToString());
+                            decimal decPrecioIva = Convert.ToDecimal(FILA["PRE_IVA"].ToString());
                             txtISAN = FILA["IMPTO_IMP"].ToString();
                         }
 
@@ -739,9 +739,9 @@ public class Service : IService
         bool bolOk = false;
         NotaDeVenta.ServiceClient ws = new NotaDeVenta.ServiceClient();
 
-        BasicHttpBinding binding1new = new BasicHttpBinding();
-        binding1new.MaxReceivedMessageSize = 1000000000;
-        binding1new.ReaderQuotas.MaxStringContentLength = 1000000000;
+        BasicHttpBinding binding = new BasicHttpBinding();
+        binding.MaxReceivedMessageSize = 1000000000;
+        binding.ReaderQuotas.MaxStringContentLength = 1000000000;
         string url = string.Empty;
 
         try
@@ -753,7 +753,7 @@ public class Service : IService
             if (url.Length > 0)
             {
                 EndpointAddress endPS = new EndpointAddress(url);
-                ws = new ServiceClient(binding1new, endPS);
+                ws = new ServiceClient(binding, endPS);
                 ws.InnerChannel.OperationTimeout = new TimeSpan(0, 5, 0);
                 txtTipoBD = System.Configuration.ConfigurationSettings.AppSettings["DataBaseType"].ToString();
                 switch (txtTipoBD)
@@ -820,13 +820,13 @@ public class Service : IService
         NotaDeVenta.ServiceClient ws = new NotaDeVenta.ServiceClient();
 
         XmlTextReader xmlLectura = new XmlTextReader(new StringReader(xmlEntrada.OuterXml));
-        BasicHttpBinding binding1new = new BasicHttpBinding();
-        binding1new.MaxReceivedMessageSize = 1000000000;
-        binding1new.ReaderQuotas.MaxStringContentLength = 1000000000;
+        BasicHttpBinding binding = new BasicHttpBinding();
+        binding.MaxReceivedMessageSize = 1000000000;
+        binding.ReaderQuotas.MaxStringContentLength = 1000000000;
 
         string url = System.Configuration.ConfigurationSettings.AppSettings["url"].ToString();
         EndpointAddress endPS = new EndpointAddress(url);
-        ws = new ServiceClient(binding1new, endPS);
+        ws = new ServiceClient(binding, endPS);
         ws.InnerChannel.OperationTimeout = new TimeSpan(0, 5, 0);
 
         try
@@ -876,13 +876,13 @@ public class Service : IService
         string folio = "";
         bool bolOk = false;
         NotaDeVenta.ServiceClient ws = new NotaDeVenta.ServiceClient();
-        BasicHttpBinding binding1new = new BasicHttpBinding();
-        binding1new.MaxReceivedMessageSize = 1000000000;
-        binding1new.ReaderQuotas.MaxStringContentLength = 1000000000;
+        BasicHttpBinding binding = new BasicHttpBinding();
+        binding.MaxReceivedMessageSize = 1000000000;
+        binding.ReaderQuotas.MaxStringContentLength = 1000000000;
 
         string url = System.Configuration.ConfigurationSettings.AppSettings["url"].ToString();
         EndpointAddress endPS = new EndpointAddress(url);
-        ws = new ServiceClient(binding1new, endPS);
+        ws = new ServiceClient(binding, endPS);
         ws.InnerChannel.OperationTimeout = new TimeSpan(0, 5, 0);
 
         try
@@ -1957,7 +1957,7 @@ public class Service : IService
         return Decrypt(data, System.Configuration.ConfigurationSettings.AppSettings["claveCifrado"]);
     }
 
-    private byte[] Decrypt(byte[] data, string keyRSA)
+    private byte[] Decrypt(byte[] data, string claveCifrado)
     {
         byte[] result;
 
@@ -1967,7 +1967,7 @@ public class Service : IService
         CryptoStream encStream = null;
 
         // The IV will be kept here
-        byte[] rgbSalt = new byte[8];
+        byte[] rgbIV = new byte[8];
         byte[] clearData = data;
         int i, j = 0;
 
@@ -1977,7 +1977,7 @@ public class Service : IService
             TripleDES TDES = TripleDES.Create();
 
             // We obtain the hash of the passphrase
-            hash = hashGen.ComputeHash((new ASCIIEncoding()).GetBytes(keyRSA));
+            hash = hashGen.ComputeHash((new ASCIIEncoding()).GetBytes(claveCifrado));
             hashGen.Clear();
 
             // We choose the first KeySize bits for the Key (24 bytes) and the immediately following bits for the IV
@@ -1989,10 +1989,10 @@ public class Service : IService
 
             // Populate the IV
             for (j = 0; j < 8; j++)
-                rgbSalt[j] = (byte)(hash[j + 1]);
+                rgbIV[j] = (byte)(hash[j + 1]);
 
             TDES.Key = bTDESKey;
-            TDES.IV = rgbSalt;
+            TDES.IV = rgbIV;
 
             // Now, initialize the back Memory Stream and the Crypto Stream
             // Once that's done, we can decrypt the data
@@ -2028,7 +2028,7 @@ public class Service : IService
         return encData;
     }
 
-    private byte[] Encrypt(byte[] data, string keyRSA)
+    private byte[] Encrypt(byte[] data, string claveCifrado)
     {
         byte[] result;
 
@@ -2038,7 +2038,7 @@ public class Service : IService
         CryptoStream encStream = null;
 
         // Here's where we'll put the IV
-        byte[] rgbSalt = new byte[8];
+        byte[] rgbIV = new byte[8];
 
 
         byte[] clearData = data;
@@ -2050,7 +2050,7 @@ public class Service : IService
             // Prepare the encryption
             TripleDES TDES = TripleDES.Create();
 
-            hash = hashGen.ComputeHash((new ASCIIEncoding()).GetBytes(keyRSA));
+            hash = hashGen.ComputeHash((new ASCIIEncoding()).GetBytes(claveCifrado));
             hashGen.Clear();
 
             // We choose the first KeySize bits for the Key (24 bytes) and the immediately following bits for the IV
@@ -2062,16 +2062,16 @@ public class Service : IService
 
             // Populate the IV
             for (j = 0; j < 8; j++)
-                rgbSalt[j] = (byte)(hash[j + 1]);
+                rgbIV[j] = (byte)(hash[j + 1]);
 
             TDES.Key = bTDESKey;
-            TDES.IV = rgbSalt;
+            TDES.IV = rgbIV;
 
             // Now, initialize the crypto stream with the newly created TripleDES Provider
             // Then, encrypt the data
-            MemoryStream fsEncFile = new MemoryStream();
+            MemoryStream backStream = new MemoryStream();
 
-            encStream = new CryptoStream(fsEncFile, TDES.CreateEncryptor(), CryptoStreamMode.Write);
+            encStream = new CryptoStream(backStream, TDES.CreateEncryptor(), CryptoStreamMode.Write);
 
             encStream.Write(clearData, 0, clearData.Length);
 
@@ -2079,7 +2079,7 @@ public class Service : IService
             encStream.FlushFinalBlock();
             encStream.Close();
 
-            result = fsEncFile.ToArray();
+            result = backStream.ToArray();
 
         }
         catch (Exception)
