@@ -307,8 +307,7 @@ public class Service : IService
     private byte[] ConvierteImagen(System.Drawing.Image imagen)
     {
         System.Drawing.ImageConverter _imageConverter = new System.Drawing.ImageConverter();
-        byte[] xByte = (byte[])_imageConverter.ConvertTo(imagen, typeof(byte[]));
-        return xByte;
+        return (byte[])_imageConverter.ConvertTo(imagen, typeof(byte[]));
     }
     /// <summary>
     /// Cajas disponibles para ventas en linea
@@ -635,8 +634,8 @@ public class Service : IService
                         foreach (DataRow FILA in dt.Rows)
                         {
                             txtDescripcion = Texto(FILA["DES1_ART"].ToString());
-                            txtImpuesto1 = BD.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + FILA["IMP2_ART"].ToString()); ;
-                            txtImpuesto2 = BD.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + FILA["COD_IMP"].ToString()); ;
+                            txtImpuesto1 = BD.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + FILA["IMP2_ART"].ToString());
+                            txtImpuesto2 = BD.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + FILA["COD_IMP"].ToString());
                         }
                         #endregion
 
@@ -747,7 +746,6 @@ public class Service : IService
         try
         {
             xmlEntrada.LoadXml(xml);
-            XmlTextReader xmlLectura = new XmlTextReader(new StringReader(xmlEntrada.OuterXml));
 
             url = System.Configuration.ConfigurationSettings.AppSettings["url"].ToString();
             if (url.Length > 0)
@@ -819,7 +817,6 @@ public class Service : IService
         bool bolOk = false;
         NotaDeVenta.ServiceClient ws = new NotaDeVenta.ServiceClient();
 
-        XmlTextReader xmlLectura = new XmlTextReader(new StringReader(xmlEntrada.OuterXml));
         BasicHttpBinding binding = new BasicHttpBinding();
         binding.MaxReceivedMessageSize = 1000000000;
         binding.ReaderQuotas.MaxStringContentLength = 1000000000;
@@ -1312,8 +1309,7 @@ public class Service : IService
                 foreach (DataRow FILAEXTRA3 in dtGpoArti.Rows)
                 {
 
-                    string txtDesGpo = "";
-                    txtDesGpo = BD.stringValor("SELECT DES_GPO FROM tblAgrupacionArt WHERE COD_GPO ='" + FILAEXTRA3["COD_GPO"].ToString() + "'");
+                    string txtDesGpo = BD.stringValor("SELECT DES_GPO FROM tblAgrupacionArt WHERE COD_GPO ='" + FILAEXTRA3["COD_GPO"].ToString() + "'");
 
                     DataTable dtCatAgrupacionArt = BD.datatableBD("SELECT DES_AGR, BLOQ_CAMBIO, BLOQ_PCIO, META_VTA FROM tblCatAgrupacionArt WHERE COD_AGR ='" + FILAEXTRA3["COD_AGR"].ToString() + "'");
                     if (txtDesGpo.Length > 0 && dtCatAgrupacionArt.Rows.Count > 0)
@@ -1882,8 +1878,7 @@ public class Service : IService
         }
 
         txtSQL = "SELECT ORDEN_COD FROM  tblCodArticuloExtra WHERE COD_ART = '" + COD1_ART + "' order by ORDEN_COD desc";
-        DataTable dt = new DataTable();
-        dt = BD.datatableBD(txtSQL);
+        DataTable dt = BD.datatableBD(txtSQL);
         int ordenCod = 2;
         if (dt.Rows.Count > 0)
         {
@@ -1961,14 +1956,13 @@ public class Service : IService
     {
         byte[] result;
 
-        // Step 1. We hash the passphrase using SHA512
+        // We hash the passphrase using SHA512
         SHA512Managed hashGen = new SHA512Managed();
         byte[] hash = null;
         CryptoStream encStream = null;
 
         // The IV will be kept here
         byte[] rgbIV = new byte[8];
-        byte[] clearData = data;
         int i, j = 0;
 
         try
@@ -1989,7 +1983,7 @@ public class Service : IService
 
             // Populate the IV
             for (j = 0; j < 8; j++)
-                rgbIV[j] = (byte)(hash[j + 1]);
+                rgbIV[j] = hash[j + 1];
 
             TDES.Key = bTDESKey;
             TDES.IV = rgbIV;
@@ -1999,7 +1993,7 @@ public class Service : IService
             MemoryStream backStream = new MemoryStream();
             encStream = new CryptoStream(backStream, TDES.CreateDecryptor(), CryptoStreamMode.Write);
 
-            encStream.Write(clearData, 0, clearData.Length);
+            encStream.Write(data, 0, data.Length);
 
             // Making sure the last block gets decrypted
             encStream.FlushFinalBlock();
@@ -2023,9 +2017,8 @@ public class Service : IService
 
     private byte[] Encrypt(string data)
     {
-        byte[] encData = Encrypt(System.Text.Encoding.UTF8.GetBytes(data),
+        return Encrypt(System.Text.Encoding.UTF8.GetBytes(data),
                 System.Configuration.ConfigurationSettings.AppSettings["claveCifrado"]);
-        return encData;
     }
 
     private byte[] Encrypt(byte[] data, string claveCifrado)
@@ -2041,7 +2034,6 @@ public class Service : IService
         byte[] rgbIV = new byte[8];
 
 
-        byte[] clearData = data;
         int i, j = 0;
 
         try
@@ -2062,7 +2054,7 @@ public class Service : IService
 
             // Populate the IV
             for (j = 0; j < 8; j++)
-                rgbIV[j] = (byte)(hash[j + 1]);
+                rgbIV[j] = hash[j + 1];
 
             TDES.Key = bTDESKey;
             TDES.IV = rgbIV;
@@ -2073,7 +2065,7 @@ public class Service : IService
 
             encStream = new CryptoStream(backStream, TDES.CreateEncryptor(), CryptoStreamMode.Write);
 
-            encStream.Write(clearData, 0, clearData.Length);
+            encStream.Write(data, 0, data.Length);
 
             // Make sure the last block gets encrypted
             encStream.FlushFinalBlock();
